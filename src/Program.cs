@@ -72,7 +72,7 @@ namespace TordaRia
                         var currentVersion = GetCurrentVersion(installFolder);
                         Info("Current version is:" + currentVersion);
 
-                        var webVersion = GetWebVersion(checkUrl + @"/version.txt").Replace("\n","");
+                        var webVersion = GetWebVersion(checkUrl + @"/version.txt").Trim();
                         Info("Web version is:" + webVersion);
 
                         if (currentVersion != webVersion)
@@ -147,6 +147,7 @@ namespace TordaRia
                                         x.WaitForExit();
                                         rc = x.ExitCode;
                                     }
+                                    File.Delete(zip);
                                 }
                                 catch (Exception x)
                                 {
@@ -208,8 +209,7 @@ namespace TordaRia
 
             Debug(ageFile);
 
-            var asm = Assembly.LoadFile(ageFile);
-            var myVersion = asm.GetName().Version;
+            var myVersion = AssemblyName.GetAssemblyName(ageFile).Version;
             return myVersion.Major + "." + myVersion.Minor + "." + myVersion.Build;
         }
         private static string GetWebVersion(string url)

@@ -6,7 +6,8 @@ using System.Net.Sockets;
 namespace TordaRia.Tests
 {
     // One run of the built TordaRia.exe under mono, as its users run it: its own app folder, HOME and event log,
-    // stubs/ first on PATH, and an HttpListener serving the temporary folder Site and recording the paths asked for.
+    // stubs/ first on PATH, and an HttpListener serving the temporary folder Site and recording the paths asked for,
+    // and whether the service's exe was then mapped (so locked, on Windows) in the updater's process.
     public sealed class UpdaterRun : IDisposable
     {
         static readonly DirectoryInfo TestBin = new DirectoryInfo(Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory));
@@ -16,6 +17,8 @@ namespace TordaRia.Tests
         readonly string temp = Directory.CreateTempSubdirectory("tordaria").FullName;
         readonly HttpListener listener = new HttpListener();
         public readonly List<string> Asked = new List<string>();
+        public bool ServiceLoaded;
+        Process? running;
         public readonly string Url;
 
         public UpdaterRun()
@@ -58,6 +61,7 @@ namespace TordaRia.Tests
                 {
                     Asked.Add(path);
                 }
+                ServiceLoaded |= running != null && File.ReadAllText("/proc/" + running.Id + "/maps").Contains("MinedexService.exe");
                 var file = Path.Combine(Site, path.TrimStart('/'));
                 if (File.Exists(file))
                 {
@@ -99,7 +103,7 @@ namespace TordaRia.Tests
             start.Environment["HOME"] = Path.Combine(temp, "home");
             start.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
             start.Environment["MONO_EVENTLOG_TYPE"] = "local:" + Events;
-            using var process = Process.Start(start)!;
+            using var process = running = Process.Start(start)!;
             var error = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();

@@ -16,6 +16,7 @@ namespace TordaRia.Tests
             Assert.Equal(0, code);
             Assert.Contains("/download/windows/Minedex_1_0_1.zip", run.Asked);
             Assert.Contains(Setup, output);
+            Assert.False(run.ServiceLoaded);
             Assert.Contains(Directory.GetFiles(run.Events, "*.log", SearchOption.AllDirectories), file => File.ReadAllText(file).Contains("Source: TordaRia"));
         }
 
@@ -26,8 +27,10 @@ namespace TordaRia.Tests
             run.Publish("1.0.0");
             var (code, output) = run.Run(Install, run.Url);
             Assert.Equal(0, code);
-            Assert.Equal(new[] { "/download/windows/version.txt" }, run.Asked);
             Assert.DoesNotContain(Setup, output);
+            File.WriteAllText(Path.Combine(run.Site, "download", "windows", "version.txt"), "1.0.0 \r\n");
+            Assert.Equal(0, run.Run(Install, run.Url).Code);
+            Assert.Equal(new[] { "/download/windows/version.txt", "/download/windows/version.txt" }, run.Asked);
         }
 
         [Fact]
