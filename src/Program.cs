@@ -205,11 +205,11 @@ namespace TordaRia
 
         private static string GetCurrentVersion(string folder)
         {
-            var ageFile = Path.Combine(folder, "MinedexService.exe");
+            var serviceExe = Path.Combine(folder, "MinedexService.exe");
 
-            Debug(ageFile);
+            Debug(serviceExe);
 
-            var myVersion = AssemblyName.GetAssemblyName(ageFile).Version;
+            var myVersion = AssemblyName.GetAssemblyName(serviceExe).Version;
             return myVersion.Major + "." + myVersion.Minor + "." + myVersion.Build;
         }
         private static string GetWebVersion(string url)
