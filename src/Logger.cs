@@ -30,7 +30,7 @@ namespace TordaRia
 			{
                 Console.WriteLine(msg);
 
-                eventlog.WriteEntry(msg, System.Diagnostics.EventLogEntryType.Error);
+                eventlog.WriteEntry(msg, EventLogEntryType.Error);
 
 			}
 		}
@@ -41,7 +41,7 @@ namespace TordaRia
             {
                 Console.WriteLine(msg);
 
-                eventlog.WriteEntry(msg, System.Diagnostics.EventLogEntryType.Information);
+                eventlog.WriteEntry(msg, EventLogEntryType.Information);
 			}
 		}
 

@@ -8,7 +8,6 @@ using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using TordaRia;
 
 namespace TordaRia
 {
@@ -82,7 +81,7 @@ namespace TordaRia
 
                             // Start the child process.
                             ProcessStartInfo p = new ProcessStartInfo();
-                            p.FileName = System.IO.Path.Combine(setupFolder, "setup.exe");
+                            p.FileName = Path.Combine(setupFolder, "setup.exe");
                             p.Arguments = @" TARGETDIR=""" + installFolder.Replace("\"", "") + @""" UPDATE=yes /quiet /norestart";
                             p.CreateNoWindow = false;
                             p.WindowStyle = ProcessWindowStyle.Hidden;
